@@ -1,0 +1,39 @@
+using AutomationMachine.Hypervisor.Entities;
+
+namespace AM.Hypervisor.VMware.Vim.Utilities
+{
+    internal static class VirtualMachineExtensions
+    {
+        public static VirtualMachine ToAmVirtualMachine(this global::VMware.Vim.VirtualMachine vm)
+        {
+            return new VirtualMachine
+            {
+                Id = vm.Summary.Vm.Value,
+                Name = vm.Name,
+                Memory = vm.Config.Hardware.MemoryMB,
+                CpuCount = vm.Config.Hardware.NumCPU,
+                IpAddress = vm.Guest.IpAddress,
+                PowerState = vm.Runtime.PowerState.ToAmVirtualMachinePowerState()
+            };
+        }
+
+        public static VirtualMachinePowerState ToAmVirtualMachinePowerState(this global::VMware.Vim.VirtualMachinePowerState vmWarePowerState)
+        {
+            var state = VirtualMachinePowerState.OFF;
+            switch (vmWarePowerState)
+            {
+                case global::VMware.Vim.VirtualMachinePowerState.poweredOff:
+                    state = VirtualMachinePowerState.OFF;
+                    break;
+                case global::VMware.Vim.VirtualMachinePowerState.poweredOn:
+                    state = VirtualMachinePowerState.ON;
+                    break;
+                case global::VMware.Vim.VirtualMachinePowerState.suspended:
+                    state = VirtualMachinePowerState.SUSPENDED;
+                    break;
+            }
+
+            return state;
+        }
+    }
+}
