@@ -79,6 +79,8 @@ namespace AM.Hypervisor.VMware.Vim
                     return new global::VMware.Vim.FileQuery[] { new global::VMware.Vim.FolderFileQuery() };
                 case AutomationMachine.Hypervisor.Entities.DataStoreFileTypeFilter.File:
                     return new global::VMware.Vim.FileQuery[] { new global::VMware.Vim.FileQuery() };
+                case AutomationMachine.Hypervisor.Entities.DataStoreFileTypeFilter.VmDisk:
+                    return new global::VMware.Vim.FileQuery[] { new global::VMware.Vim.VmDiskFileQuery() };
                 default:
                     throw new ArgumentOutOfRangeException(nameof(fileType), fileType, null);
             }

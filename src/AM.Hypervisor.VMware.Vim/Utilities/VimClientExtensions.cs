@@ -17,6 +17,12 @@ namespace AM.Hypervisor.VMware.Vim.Utilities
             return client.FindEntityViews(typeof(T), beginEntity, filter, properties).Cast<T>();
         }
 
+        public static T FindEntityViewEx<T>(this VimClient client, ManagedObjectReference beginEntity = null,
+            NameValueCollection filter = null, string[] properties = null) where T : ManagedEntity
+        {
+            return (T) client.FindEntityView(typeof(T), beginEntity, filter, properties);
+        }
+
         public static T FindEntityViewByName<T>(this VimClient client, string name, string[] properties = null) where T : ManagedEntity
         {
             var nameFilter = "^" + Regex.Escape(name) + "$";

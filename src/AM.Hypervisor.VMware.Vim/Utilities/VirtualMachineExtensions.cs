@@ -19,17 +19,17 @@ namespace AM.Hypervisor.VMware.Vim.Utilities
 
         public static VirtualMachinePowerState ToAmVirtualMachinePowerState(this global::VMware.Vim.VirtualMachinePowerState vmWarePowerState)
         {
-            var state = VirtualMachinePowerState.OFF;
+            var state = VirtualMachinePowerState.PoweredOff;
             switch (vmWarePowerState)
             {
                 case global::VMware.Vim.VirtualMachinePowerState.poweredOff:
-                    state = VirtualMachinePowerState.OFF;
+                    state = VirtualMachinePowerState.PoweredOff;
                     break;
                 case global::VMware.Vim.VirtualMachinePowerState.poweredOn:
-                    state = VirtualMachinePowerState.ON;
+                    state = VirtualMachinePowerState.PoweredOn;
                     break;
                 case global::VMware.Vim.VirtualMachinePowerState.suspended:
-                    state = VirtualMachinePowerState.SUSPENDED;
+                    state = VirtualMachinePowerState.Suspended;
                     break;
             }
 

@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public enum DataStoreFileType
+    {
+        DataStore, Folder, File
+    }
+}

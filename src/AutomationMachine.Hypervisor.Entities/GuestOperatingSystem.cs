@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public class GuestOperatingSystem
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public enum GuestOsFirmwareType
+    {
+        Bios, Efi
+    }
+}

@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public class NetworkInfo
+    {
+        public string Name { get; set; }
+    }
+}

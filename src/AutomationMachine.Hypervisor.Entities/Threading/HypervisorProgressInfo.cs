@@ -1,0 +1,7 @@
+namespace AutomationMachine.Data.Threading
+{
+    public class HypervisorProgressInfo : ProgressInfo
+    {
+        public string MachineName { get; set; }
+    }
+}

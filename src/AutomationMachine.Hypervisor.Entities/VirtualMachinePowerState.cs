@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public enum VirtualMachinePowerState
+    {
+        Unknown, PoweredOn, PoweredOff, Suspended
+    }
+}

@@ -1,0 +1,7 @@
+namespace AutomationMachine.Hypervisor.Entities
+{
+    public class VirtualMachineTemplate
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class HostDatastoreBrowserSearchResults
+    {
+        public string FolderPath { get; set; }
+        public FileInfo[] File { get; set; }
+    }
+}

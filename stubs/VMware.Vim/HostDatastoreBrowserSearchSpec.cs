@@ -1,0 +1,9 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class HostDatastoreBrowserSearchSpec
+    {
+        public FileQuery[] Query { get; set; }
+        public bool? SearchCaseInsensitive { get; set; }
+    }
+}

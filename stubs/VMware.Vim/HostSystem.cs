@@ -1,0 +1,13 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class HostSystem : ManagedEntity
+    {
+        public HostSystem(VimClient client, ManagedObjectReference moRef)
+            : base(client, moRef)
+        {
+        }
+
+        public ManagedObjectReference[] Vm { get; set; }
+    }
+}

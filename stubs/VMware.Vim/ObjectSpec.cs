@@ -1,0 +1,10 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class ObjectSpec
+    {
+        public ManagedObjectReference Obj { get; set; }
+        public bool? Skip { get; set; }
+        public SelectionSpec[] SelectSet { get; set; }
+    }
+}

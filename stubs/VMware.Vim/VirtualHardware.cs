@@ -1,0 +1,10 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class VirtualHardware
+    {
+        public int NumCPU { get; set; }
+        public int MemoryMB { get; set; }
+        public VirtualDevice[] Device { get; set; }
+    }
+}

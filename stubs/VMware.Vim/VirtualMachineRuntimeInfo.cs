@@ -1,0 +1,9 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class VirtualMachineRuntimeInfo
+    {
+        public VirtualMachinePowerState PowerState { get; set; }
+        public ManagedObjectReference Host { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for VMware's vSphere SDK for .NET and the vCenter server behind it, written for this project.
+namespace VMware.Vim
+{
+    public class VmDiskFileQuery : FileQuery
+    {
+        public VmDiskFileQueryFilter Filter { get; set; }
+    }
+}
