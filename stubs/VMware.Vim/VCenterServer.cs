@@ -79,12 +79,7 @@ namespace VMware.Vim
         /// </summary>
         public ManagedObjectReference AddVirtualMachine(string name, ManagedObjectReference host, string dataStore, string network, int numCpu, int memoryMb, bool template)
         {
-            var parent = host;
-            while (!(_objects[parent.Value] is Datacenter))
-            {
-                parent = Get<ManagedEntity>(parent).Parent;
-            }
-
+            var dataCenter = SelfAndAncestors(host).OfType<Datacenter>().First();
             var disk = "[" + dataStore + "] " + name + "/" + name + ".vmdk";
             Files.UnionWith(new[] { disk, Flat(disk) });
             var vm = CreateVirtualMachine(new VirtualMachineConfigSpec
@@ -100,7 +95,7 @@ namespace VMware.Vim
                     new VirtualDeviceConfigSpec { Operation = VirtualDeviceConfigSpecOperation.add, Device = new VirtualDisk
                         { Backing = new VirtualDiskFlatVer2BackingInfo { DiskMode = "persistent", FileName = disk } } }
                 }
-            }, host, Get<Datacenter>(parent).VmFolder);
+            }, host, dataCenter.VmFolder);
             vm.Config.Template = template;
             return vm.MoRef;
         }
@@ -140,7 +135,7 @@ namespace VMware.Vim
         internal IList<ViewBase> FindEntityViews(VimClient client, Type viewType, ManagedObjectReference beginEntity, NameValueCollection filter)
         {
             return _objects.Values
-                .Where(e => viewType.IsInstanceOfType(e) && (beginEntity == null || IsBelow(e, beginEntity)))
+                .Where(e => viewType.IsInstanceOfType(e) && (beginEntity == null || SelfAndAncestors(e.MoRef).Any(a => a.MoRef.Value == beginEntity.Value)))
                 .Where(e => filter == null || filter.AllKeys.All(key => Regex.IsMatch(
                     Convert.ToString(e.GetType().GetProperty(key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(e)), filter[key])))
                 .Select(e => GetView(client, e.MoRef))
@@ -294,17 +289,12 @@ namespace VMware.Vim
             return Regex.Replace(disk, @"\.vmdk$", "-flat.vmdk");
         }
 
-        private bool IsBelow(ViewBase entity, ManagedObjectReference ancestor)
+        private IEnumerable<ViewBase> SelfAndAncestors(ManagedObjectReference moRef)
         {
-            for (var current = entity.MoRef; current != null; current = (_objects[current.Value] as ManagedEntity)?.Parent)
+            for (var current = moRef; current != null; current = (_objects[current.Value] as ManagedEntity)?.Parent)
             {
-                if (current.Value == ancestor.Value)
-                {
-                    return true;
-                }
+                yield return _objects[current.Value];
             }
-
-            return false;
         }
 
         private T Add<T>(T entity) where T : ViewBase
