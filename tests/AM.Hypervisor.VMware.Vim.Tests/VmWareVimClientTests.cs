@@ -175,6 +175,7 @@ namespace AM.Hypervisor.VMware.Vim.Tests
             await _client.StopVirtualMachine("vm1", false, _progress);
 
             Assert.Equal(VirtualMachinePowerState.PoweredOff, await _client.GetVirtualMachinePowerState("vm1"));
+            Assert.Equal("Waiting for VM \"vm1\" to shut down", _progress.Reports.Last().Text);
             Assert.DoesNotContain(_progress.Reports, r => r.Failed);
         }
 
@@ -190,7 +191,7 @@ namespace AM.Hypervisor.VMware.Vim.Tests
         [Fact]
         public async Task ATaskThatFailsOnTheServerReportsItsMessageAndThrows()
         {
-            var exception = await Assert.ThrowsAsync<Exception>(() => _client.StopVirtualMachine("vm1", false, _progress));
+            var exception = await Assert.ThrowsAsync<Exception>(() => _client.StopVirtualMachine("vm1", true, _progress));
 
             var report = _progress.Reports.Single();
             Assert.True(report.Failed);
@@ -237,6 +238,7 @@ namespace AM.Hypervisor.VMware.Vim.Tests
             await _client.DeleteVirtualDisk("[ds1] archive/" + name);
 
             Assert.Empty(await _client.FileManager.GetFiles("[ds1] archive", DataStoreFileTypeFilter.All));
+            await Assert.ThrowsAsync<Exception>(() => _client.DeleteVirtualDisk("[ds1] archive/" + name));
         }
 
         [Fact]

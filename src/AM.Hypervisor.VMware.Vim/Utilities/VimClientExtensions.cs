@@ -31,7 +31,7 @@ namespace AM.Hypervisor.VMware.Vim.Utilities
 
         public static HostSystem GetHost(this VimClient client, VirtualMachine virtualMachine)
         {
-            return client.FindEntityViewsEx<HostSystem>().FirstOrDefault(h => h.Vm.Any(vmRef => vmRef.Value == virtualMachine.MoRef.Value));
+            return client.FindEntityViewsEx<HostSystem>().FirstOrDefault(h => h.Vm != null && h.Vm.Any(vmRef => vmRef.Value == virtualMachine.MoRef.Value));
         }
 
         public static Datacenter GetDatacenterEntityView(this VimClient client, ComputeResource hostComputeResource)

@@ -564,6 +564,13 @@ namespace AM.Hypervisor.VMware.Vim
 
             ThrowIfVirtualMachineDoesNotExist(vm, name);
 
+            if (!force)
+            {
+                vm.ShutdownGuest();
+                await WaitForVirtualMachineToShutDown(name, 300, progress);
+                return;
+            }
+
             var task = vm.PowerOffVM_Task();
 
             await WaitForTask(task, name, $"Stopping virtual machine \"{name}\"", progress);
@@ -672,7 +679,8 @@ namespace AM.Hypervisor.VMware.Vim
             var dataCenter = _client.FindEntityViewEx<global::VMware.Vim.Datacenter>(_client.ServiceContent.RootFolder, null, new[] {"name", "datastore"});
             var virtualDiskManager = new VirtualDiskManager(_client, _client.ServiceContent.VirtualDiskManager);
 
-            await Task.Run(() => virtualDiskManager.DeleteVirtualDisk_Task(virtualDiskPath, dataCenter.MoRef));
+            var task = await Task.Run(() => virtualDiskManager.DeleteVirtualDisk_Task(virtualDiskPath, dataCenter.MoRef));
+            await WaitForTask(task, string.Empty, $"Deleting virtual disk {virtualDiskPath}", new Progress<IProgressInfo>());
         }
 
         public async Task<VirtualMachinePowerState> GetVirtualMachinePowerState(string name)
