@@ -201,19 +201,19 @@ namespace AM.Hypervisor.VMware.Vim
             var results = await Task.Run(() => browser.SearchDatastoreSubFolders($"[{dataStore.Name}] {folderPath}", searchSpec));
 
             var virtualDisks = new List<VirtualDiskInfo>();
-            foreach (var result2 in results)
+            foreach (var searchResult in results)
             {
-                if (result2.File != null)
+                if (searchResult.File != null)
                 {
                     virtualDisks.AddRange(
-                        result2.File.Select(
+                        searchResult.File.Select(
                             f =>
                                 new VirtualDiskInfo
                                 {
                                     DataStore = dataStore.Name,
                                     FileName = f.Path,
-                                    FolderPath = result2.FolderPath,
-                                    FullName = result2.FolderPath + f.Path
+                                    FolderPath = searchResult.FolderPath,
+                                    FullName = searchResult.FolderPath + f.Path
                                 }));
                 }
             }
