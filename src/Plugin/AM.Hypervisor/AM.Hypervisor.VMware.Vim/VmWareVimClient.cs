@@ -321,8 +321,8 @@ namespace AM.Hypervisor.VMware.Vim
         public async Task CreateVirtualMachine(VirtualMachineInfo virtualMachineInfo, string imageLocation, IProgress<IProgressInfo> progress)
         {
             var host = _client.FindEntityViewByName<HostSystem>(virtualMachineInfo.Host);
-            var resourcePool = (ComputeResource) _client.GetView(host.Parent, null);
-            var dataCenter = _client.GetDatacenterEntityView(resourcePool);
+            var computeResource = (ComputeResource) _client.GetView(host.Parent, null);
+            var dataCenter = _client.GetDatacenterEntityView(computeResource);
             var folder = _client.GetFolderEntityView(dataCenter);
 
             var configSpec = new VirtualMachineConfigSpec
@@ -379,7 +379,7 @@ namespace AM.Hypervisor.VMware.Vim
                     }
             };
 
-            var task = folder.CreateVM_Task(configSpec, resourcePool.ResourcePool, host.MoRef);
+            var task = folder.CreateVM_Task(configSpec, computeResource.ResourcePool, host.MoRef);
 
             await WaitForTask(task, virtualMachineInfo.Name, $"Creating virtual machine \"{virtualMachineInfo.Name}\"", progress);
         }
@@ -389,8 +389,8 @@ namespace AM.Hypervisor.VMware.Vim
             var vm = _client.FindEntityViewByName<global::VMware.Vim.VirtualMachine>(virtualMachineInfo.Template.Name);
             var host = _client.FindEntityViewByName<HostSystem>(virtualMachineInfo.Host);
             var dataStore = _client.FindEntityViewByName<global::VMware.Vim.Datastore>(virtualMachineInfo.DataStoreName);
-            var resourcePool = (ComputeResource) _client.GetView(host.Parent, null);
-            var dataCenter = _client.GetDatacenterEntityView(resourcePool);
+            var computeResource = (ComputeResource) _client.GetView(host.Parent, null);
+            var dataCenter = _client.GetDatacenterEntityView(computeResource);
 
             var vAdapter = new VirtualEthernetCardNetworkBackingInfo
             {
@@ -418,7 +418,7 @@ namespace AM.Hypervisor.VMware.Vim
             {
                 Datastore = dataStore.MoRef,
                 Host = host.MoRef,
-                Pool = resourcePool.ResourcePool
+                Pool = computeResource.ResourcePool
             };
 
             var spec = new VirtualMachineCloneSpec
